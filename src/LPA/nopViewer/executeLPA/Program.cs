@@ -8,7 +8,7 @@ namespace executeLPA
 {
     class Program
     {
-        public static string LPADirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\EMDS8_Projects\\Server\\LPA\\";
+        public static string LPADirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "EMDS8_Projects", "Server", "LPA") + Path.DirectorySeparatorChar;
         public static VisiruleAnalyzer vranalyzer;
         
         
@@ -48,6 +48,8 @@ namespace executeLPA
                                 resTable.TableName = "rTable";
                             }
                             resTable.WriteXml(sw, XmlWriteMode.WriteSchema, true);
+                            if (!Directory.Exists(LPADirectory))
+                                Directory.CreateDirectory(LPADirectory);
                             if (File.Exists(LPADirectory + "results.txt"))
                                 File.Delete(LPADirectory + "results.txt");
                             File.WriteAllText(LPADirectory + "results.txt", sw.ToString());

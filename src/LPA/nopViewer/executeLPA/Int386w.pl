@@ -1,0 +1,1 @@
+% executeLPA's VisiRule analyzer, loaded by the engine at start.
