@@ -45,6 +45,8 @@ namespace executeLPA.Tests
         {
             DataTable plots = Plots();
             Assert.Equal("Medium risk", analyzer.runAgainstRow(plots.Rows[2], Schema(plots), mapping).Rows[0]["result"]);
+            plots.Rows[2]["slope"] = DBNull.Value;
+            Assert.StartsWith("ERROR initGoal Error: ", (string)analyzer.runAgainstRow(plots.Rows[2], Schema(plots), mapping).Rows[0]["result"]);
         }
 
         [Fact]

@@ -26,6 +26,7 @@ namespace executeLPA.Tests
         public void GetQuestionsWritesTheQuestionIds()
         {
             Assert.Equal("slope;;;cover;;;", Run("getQuestions examples/erosion.pl"));
+            Assert.Equal("", Run("getQuestions examples/missing.pl"));
         }
 
         [Fact]

@@ -22,7 +22,6 @@ load_facts(Stream) :-
         load_facts(Stream)
     ).
 
-items([]).
 items([Item|Items]) :-
     write(Item),
     forall(member(Next, Items), (put_code(2), write(Next))).
@@ -30,6 +29,7 @@ items([Item|Items]) :-
 question(Type) :-
     memberchk(Type, [single_choice, multiple_choice, number_input, integer_input, name_input, set_input]).
 
+% Fails when there is none, as when no model is loaded.
 get_questions :-
     findall(Id, (box(Id, Type, _, _, _, _, _), question(Type)), Ids),
     items(Ids).

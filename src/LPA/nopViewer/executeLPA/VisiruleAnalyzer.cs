@@ -169,6 +169,9 @@ namespace executeLPA
         {
             string resp = callOneGoal("get_questions");
             
+            if (resp[0] == 'E' || resp[0] == 'F')
+                return new List<string>();
+
             string[] tokens = resp.Substring(8).Split('\u0002');
 
             List<string> qList = new List<string>();
@@ -373,7 +376,7 @@ namespace executeLPA
 
             if (response[0] == 'E')
             {
-                return "initGoal Error: " + response;
+                return response.Insert(8, "initGoal Error: ");
             }
             response = vr.callGoal();
 

@@ -25,7 +25,7 @@ namespace executeLPA
 
         public static string arglist(List<string> args)
         {
-            string list = args[0];
+            string list = args.Count > 0 ? args[0] : "";
             for (int i = 1; i < args.Count; ++i)
                 list += ", " + args[i];
             return list;
