@@ -16,7 +16,6 @@ namespace executeLPA
         
         static void Main(string[] args)
         {
-            string writeFile=string.Empty;
             vranalyzer = new VisiruleAnalyzer();
             if (args.Length >= 2)
             {

@@ -137,8 +137,8 @@ namespace executeLPA
                 return p + (q - p) * 6 * t;
             if (t < 0.5)
                 return q;
-            if (t < (float)0.66666666f)//2/3
-                return p + (q - p) * ((float)0.66666666f - t) * 6; // 2/3
+            if (t < 0.66666666f)//2/3
+                return p + (q - p) * (0.66666666f - t) * 6; // 2/3
             return p;
         }
 
@@ -184,7 +184,7 @@ namespace executeLPA
         }
 
         
-        public System.Data.DataTable runAgainstTable(System.Data.DataTable input, List<string> schema, List<string> mapping) // mapping is a list of Visirule attributes
+        public DataTable runAgainstTable(DataTable input, List<string> schema, List<string> mapping) // mapping is a list of Visirule attributes
         {
             callOneGoal("init_path");
 
@@ -203,7 +203,7 @@ namespace executeLPA
             return result;
         }
 
-        public System.Data.DataTable runAgainstRow(System.Data.DataRow row, List<string> schema, List<string> mapping) // mapping is a list of Visirule attributes
+        public DataTable runAgainstRow(DataRow row, List<string> schema, List<string> mapping) // mapping is a list of Visirule attributes
         {
             callOneGoal("init_path");
             string retval = runRow(row, schema, mapping);
@@ -232,7 +232,7 @@ namespace executeLPA
             Bitmap img = new Bitmap(canvasWidth, canvasHeight);
             using (Graphics gf = Graphics.FromImage(img))
             {
-                gf.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
+                gf.SmoothingMode = SmoothingMode.HighQuality;
                 gf.Clear(vr_properties.canvas);
                 vr.initGoal("get_path. ");
                 string pathresp = vr.callGoal();
@@ -316,7 +316,7 @@ namespace executeLPA
                 vr.exitGoal();
             }
 
-            return (Image)img;
+            return img;
         }
 
         private string runRow(DataRow row, List<string> schema, List<string> mapping)
