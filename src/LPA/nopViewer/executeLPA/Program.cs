@@ -19,15 +19,15 @@ namespace executeLPA
             vranalyzer = new VisiruleAnalyzer();
             if (args.Length >= 2)
             {
-                string visiruleFile;
+                string tableXml;
                 if(args[0] == "processlpa" && args.Length >= 4)
                 {
-                    visiruleFile = File.ReadAllText(args[1]);
+                    tableXml = File.ReadAllText(args[1]);
                     string[] selectedQuestionIDs = File.ReadAllLines(args[2]);
                     string filename = args[3];
-                    if (!string.IsNullOrEmpty(visiruleFile))
+                    if (!string.IsNullOrEmpty(tableXml))
                     {
-                        DataTable dt = ConvertXmlStringToDataTable(visiruleFile);
+                        DataTable dt = ConvertXmlStringToDataTable(tableXml);
                         if (dt.Rows.Count > 0)
                         {
                             LoadFiles(filename);

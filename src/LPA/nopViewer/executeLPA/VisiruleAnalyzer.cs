@@ -293,16 +293,16 @@ namespace executeLPA
                 string noderesp = vr.callGoal();
                 while (noderesp[0] == 'T')
                 {
-                    string[] ltokens = noderesp.Substring(8).Split('\u0002');
-                    int x = int.Parse(ltokens[0]);
-                    int y = int.Parse(ltokens[1]);
-                    int width = int.Parse(ltokens[2]);
-                    int height = int.Parse(ltokens[3]);
-                    Brush bgnd = vr_properties.brsh[ltokens[4]];
-                    string txt = ltokens[5];
+                    string[] ntokens = noderesp.Substring(8).Split('\u0002');
+                    int x = int.Parse(ntokens[0]);
+                    int y = int.Parse(ntokens[1]);
+                    int width = int.Parse(ntokens[2]);
+                    int height = int.Parse(ntokens[3]);
+                    Brush bgnd = vr_properties.brsh[ntokens[4]];
+                    string txt = ntokens[5];
 
                     Rectangle rct = new Rectangle(x, y, width, height);
-                    if (ltokens[4] != "freetext")
+                    if (ntokens[4] != "freetext")
                     {
                         gf.FillRectangle(bgnd, rct);
                         gf.DrawRectangle(vr_properties.link, rct);
